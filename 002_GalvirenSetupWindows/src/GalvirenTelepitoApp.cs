@@ -1,0 +1,37 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Forms = System.Windows.Forms;
+
+namespace GalvirenSetup.Windows;
+
+internal sealed record SetupOptions(
+    string InstallDirectory,
+    bool DesktopShortcut,
+    bool StartMenuShortcut,
+    bool LaunchAfterInstall);
+
+/// <summary>
+/// Percentage and Detail default to null, so a progress report can carry just a message.
+/// </summary>
+internal sealed record SetupProgress(
+    string Message,
+    double? Percentage = null,
+    string? Detail = null);
+
+internal sealed record SetupInstallResult(
+    string Version,
+    string InstallDirectory,
+    string UpdaterPath,
+    IReadOnlyList<string> Warnings);
+
+/// <summary>
+/// Saved record of what was installed and where.
+/// </summary>
+internal sealed record SetupInstallState(
+    int Format,
+    string Product,
+    string UpdaterVersion,
+    DateTimeOffset InstalledAtUtc,
+    string InstallRoot,
+    string[] ManagedFiles);
