@@ -7,36 +7,6 @@ using System.Text.Json.Serialization;
 
 namespace NorreZa.Core;
 
-public enum GalvirenSpyEventKind
-{
-    Flow,
-    OperationState,
-    Transfer,
-    Backup,
-    Installer,
-    Diagnosis,
-    ExpertDetail
-}
-
-public enum GalvirenSpySeverity
-{
-    Info,
-    Success,
-    Warning,
-    Error
-}
-
-public sealed record GalvirenSpyEvent(
-    long Sequence,
-    DateTimeOffset TimestampUtc,
-    Guid CorrelationId,
-    GalvirenSpyEventKind Kind,
-    GalvirenSpySeverity Severity,
-    string Component,
-    string Action,
-    string Message,
-    IReadOnlyDictionary<string, string> Data);
-
 public sealed class GalvirenSpySession : IDisposable
 {
     private readonly ConcurrentQueue<GalvirenSpyEvent> _events = new();

@@ -9,18 +9,6 @@ using System.Text.RegularExpressions;
 
 namespace NorreZa.Core;
 
-public sealed record ReleaseManifest(
-    int Format,
-    string Edition,
-    string Version,
-    string FileName,
-    Uri DownloadUrl,
-    long Size,
-    string Sha256,
-    string MinimumUpdaterVersion,
-    string SignatureAlgorithm,
-    string SignatureBase64);
-
 public static class ReleaseManifestParser
 {
     private static readonly HashSet<string> AllowedProperties = new(StringComparer.Ordinal)
