@@ -67,12 +67,6 @@ public class ReleaseDownloadTests
     }
 }
 
-/// <summary>Progress that reports on the calling thread, so the list is complete when the call returns.</summary>
-internal sealed class SyncProgress<T>(Action<T> handler) : IProgress<T>
-{
-    public void Report(T value) => handler(value);
-}
-
 public class GptSlotDownloadTests
 {
     private const string IndexUrl = "https://cdn.test/slots/index.json";
