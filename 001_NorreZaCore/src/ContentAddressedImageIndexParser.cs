@@ -184,16 +184,16 @@ public static class ContentAddressedImageIndexParser
 
     private static int RequiredInt32(JsonElement root, string name)
     {
-        // TryGetInt32 fails for non-number kinds, fractions and out-of-range values, so all of
-        // these give the same error.
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt32(out var result))
+        // TryGetInt32 throws on non-number kinds, so the kind is checked first; it fails for
+        // fractions and out-of-range values, so all of these give the same error.
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var result))
             throw new InvalidDataException("Hiányzó vagy hibás indexmező: " + name);
         return result;
     }
 
     private static long RequiredInt64(JsonElement root, string name)
     {
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt64(out var result))
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt64(out var result))
             throw new InvalidDataException("Hiányzó vagy hibás indexmező: " + name);
         return result;
     }

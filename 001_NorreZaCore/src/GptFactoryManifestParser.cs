@@ -135,9 +135,9 @@ public static class GptFactoryManifestParser
 
     private static int RequiredInt32(JsonElement root, string name)
     {
-        // TryGetInt32 fails on non-numbers, fractions and values outside Int32 range, so all of
-        // these report a bad field.
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt32(out var result))
+        // TryGetInt32 throws on non-numbers, so the kind is checked first; fractions and values
+        // outside Int32 range make it fail, so all of these report a bad field.
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var result))
         {
             throw new InvalidDataException("Hiányzó vagy hibás GPT factory manifestmező: " + name);
         }
@@ -146,7 +146,7 @@ public static class GptFactoryManifestParser
 
     private static long RequiredInt64(JsonElement root, string name)
     {
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt64(out var result))
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt64(out var result))
         {
             throw new InvalidDataException("Hiányzó vagy hibás GPT factory manifestmező: " + name);
         }

@@ -121,7 +121,7 @@ public static class GptSlotManifestParser
 
     private static int RequiredInt32(JsonElement root, string name)
     {
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt32(out var result))
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var result))
         {
             throw new InvalidDataException("Hiányzó vagy hibás GPT manifestmező: " + name);
         }
@@ -130,7 +130,7 @@ public static class GptSlotManifestParser
 
     private static long RequiredInt64(JsonElement root, string name)
     {
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt64(out var result))
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt64(out var result))
         {
             throw new InvalidDataException("Hiányzó vagy hibás GPT manifestmező: " + name);
         }

@@ -74,9 +74,9 @@ public static class ReleaseManifestParser
 
     private static int RequiredInt32(JsonElement root, string name)
     {
-        // TryGetInt32 fails for fractions, strings and out-of-range numbers, so "1" or 1.5 are
-        // reported as missing or malformed.
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt32(out var result))
+        // TryGetInt32 throws on strings, so the kind is checked first; with fractions and
+        // out-of-range numbers it fails, so "1" or 1.5 are reported as missing or malformed.
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var result))
         {
             throw new InvalidDataException("Hiányzó vagy hibás manifestmező: " + name);
         }
@@ -85,7 +85,7 @@ public static class ReleaseManifestParser
 
     private static long RequiredInt64(JsonElement root, string name)
     {
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt64(out var result))
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt64(out var result))
         {
             throw new InvalidDataException("Hiányzó vagy hibás manifestmező: " + name);
         }

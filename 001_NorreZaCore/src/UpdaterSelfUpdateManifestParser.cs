@@ -67,7 +67,7 @@ public static class UpdaterSelfUpdateManifestParser
 
     private static int RequiredInt32(JsonElement root, string name)
     {
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt32(out var result))
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var result))
         {
             throw new InvalidDataException("Hiányzó vagy hibás DradaDex frissítési manifestmező: " + name);
         }
@@ -76,7 +76,7 @@ public static class UpdaterSelfUpdateManifestParser
 
     private static long RequiredInt64(JsonElement root, string name)
     {
-        if (!root.TryGetProperty(name, out var value) || !value.TryGetInt64(out var result))
+        if (!root.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt64(out var result))
         {
             throw new InvalidDataException("Hiányzó vagy hibás DradaDex frissítési manifestmező: " + name);
         }
