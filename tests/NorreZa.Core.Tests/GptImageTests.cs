@@ -33,6 +33,58 @@ public class GptFactoryImageInspectionTests
     }
 }
 
+public class GptSingleSystemImageTests
+{
+    private const long SystemSectors = 2L * 1024 * 1024 * 1024 / 512;
+
+    /// <summary>A sparse single-system image file: the system partition must be at least 2 GiB.</summary>
+    private static FileStream Image(params GptImage.Part[] extra)
+    {
+        var path = Path.Combine(TestData.TempDirectory(), "single.img");
+        var image = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
+        var dataLba = 6144 + SystemSectors;
+        GptImage.Write(image, (dataLba + 8192) * 512, [
+            new("GALVIREN_BIOS", GptImage.BiosBoot, 2048, 2048),
+            new("GALVIREN_BOOT", GptImage.Efi, 4096, 2048),
+            new("GALVIREN_SYSTEM", GptImage.Linux, 6144, SystemSectors),
+            new("GALVIREN_DATA", GptImage.BasicData, dataLba, 2048, GptImage.Hidden),
+            new("GALVIREN_PROVISION", GptImage.BasicData, dataLba + 2048, 2048, GptImage.Hidden),
+            .. extra]);
+        GptImage.MarkExt4(image, 6144 * 512L);
+        GptImage.MarkExt4(image, dataLba * 512);
+        image.Position = (dataLba + 2048) * 512;
+        image.Write(System.Text.Encoding.ASCII.GetBytes(ProvisioningEnvelope.Magic));
+        image.Position = 0;
+        return image;
+    }
+
+    [Fact]
+    public async Task SingleSystemImageIsRecognisedAndItsVaultUsed()
+    {
+        using var image = Image();
+
+        Assert.True(GptFactoryImageInspector.IsSingleSystemFactory(image));
+        var result = GptFactoryImageInspector.InspectSingleSystem(image);
+        Assert.Equal(SystemSectors * 512, result.Layout.System.LengthBytes);
+        Assert.Throws<InvalidDataException>(() => GptFactoryImageInspector.Inspect(image));
+        var envelope = Provisioning.Envelope();
+        await GptProvisioningVaultService.WriteProvisioningAsync(image, image.Length, envelope);
+        Assert.Equal(envelope, GptProvisioningVaultService.Read(image, image.Length));
+    }
+
+    [Fact]
+    public void SingleSystemWithSlotPartitionOrWithoutExt4IsRefused()
+    {
+        using var withSlot = Image(new GptImage.Part("GALVIREN_SYSTEM_A", GptImage.Linux, 100, 1000));
+        using var withoutExt4 = Image();
+        GptImage.MarkExt4(withoutExt4, 6144 * 512L - 1);
+
+        Assert.Contains("SYSTEM_A/SYSTEM_B", Assert.Throws<InvalidDataException>(() => GptFactoryImageInspector.InspectSingleSystem(withSlot)).Message);
+        Assert.Contains("nem ext4", Assert.Throws<InvalidDataException>(() => GptFactoryImageInspector.InspectSingleSystem(withoutExt4)).Message);
+        Assert.False(GptFactoryImageInspector.IsSingleSystemFactory(withoutExt4));
+    }
+}
+
 public class GalvirenInstalledVersionReaderTests
 {
     /// <summary>A minimal ISO 9660 volume: primary descriptor at sector 16, root directory at 18, file at 19.</summary>
