@@ -73,8 +73,8 @@ public sealed class ContentAddressedImageMaterializer
                         chunk.CompressedSha256,
                         "A tömörített chunk",
                         cancellationToken);
-                    var data = Decompress(compressed, chunk.Size);
-                    if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(data), Convert.FromHexString(chunk.Sha256)))
+                    var data = await DecompressAsync(compressed, chunk.Size, cancellationToken);
+                    if (!HashMatches(SHA256.HashData(data), chunk.Sha256))
                     {
                         throw new InvalidDataException("A kicsomagolt chunk SHA-256 ellenőrzése sikertelen.");
                     }
@@ -93,7 +93,7 @@ public sealed class ContentAddressedImageMaterializer
             }
 
             if (written != artifact.Size ||
-                !CryptographicOperations.FixedTimeEquals(wholeHash.GetHashAndReset(), Convert.FromHexString(artifact.Sha256)))
+                !HashMatches(wholeHash.GetHashAndReset(), artifact.Sha256))
             {
                 throw new InvalidDataException("A rekonstruált image mérete vagy SHA-256 értéke eltér az indextől.");
             }
@@ -121,17 +121,17 @@ public sealed class ContentAddressedImageMaterializer
         {
             throw new InvalidDataException($"{what} mérete eltér ({data.Length} != {expectedSize}).");
         }
-        if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(data), Convert.FromHexString(expectedSha256)))
+        if (!HashMatches(SHA256.HashData(data), expectedSha256))
         {
             throw new InvalidDataException($"{what} SHA-256 ellenőrzése sikertelen.");
         }
         return data;
     }
 
-    private static byte[] Decompress(byte[] compressed, long expectedSize)
+    private static async Task<byte[]> DecompressAsync(byte[] compressed, long expectedSize, CancellationToken cancellationToken)
     {
-        using var gzip = new GZipStream(new MemoryStream(compressed), CompressionMode.Decompress);
-        var data = ReadAtMostAsync(gzip, expectedSize + 1, CancellationToken.None).GetAwaiter().GetResult();
+        await using var gzip = new GZipStream(new MemoryStream(compressed), CompressionMode.Decompress);
+        var data = await ReadAtMostAsync(gzip, expectedSize + 1, cancellationToken);
         if (data.Length != expectedSize)
         {
             throw new InvalidDataException($"A kicsomagolt chunk mérete eltér ({data.Length} != {expectedSize}).");
@@ -156,7 +156,7 @@ public sealed class ContentAddressedImageMaterializer
     {
         if (!File.Exists(path) || new FileInfo(path).Length != expectedSize) return null;
         var data = await File.ReadAllBytesAsync(path, cancellationToken);
-        return CryptographicOperations.FixedTimeEquals(SHA256.HashData(data), Convert.FromHexString(expectedSha256)) ? data : null;
+        return HashMatches(SHA256.HashData(data), expectedSha256) ? data : null;
     }
 
     private static async Task<bool> FileMatchesAsync(string path, long expectedSize, string expectedSha256, CancellationToken cancellationToken)
@@ -165,6 +165,9 @@ public sealed class ContentAddressedImageMaterializer
         if (!info.Exists || info.Length != expectedSize) return false;
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, FileOptions.Asynchronous | FileOptions.SequentialScan);
         var hash = await SHA256.HashDataAsync(stream, cancellationToken);
-        return CryptographicOperations.FixedTimeEquals(hash, Convert.FromHexString(expectedSha256));
+        return HashMatches(hash, expectedSha256);
     }
+
+    private static bool HashMatches(byte[] actual, string expectedSha256) =>
+        CryptographicOperations.FixedTimeEquals(actual, Convert.FromHexString(expectedSha256));
 }
