@@ -48,7 +48,7 @@ public sealed class ContentAddressedImageMaterializer
             throw new InvalidDataException("A tartalomazonosított image indexből hiányzik a(z) " + artifactName + " artifact.");
         }
 
-        if (await FileMatchesAsync(destination, artifact.Size, artifact.Sha256, cancellationToken))
+        if ((await FileHashVerifier.VerifyAsync(destination, artifact.Size, artifact.Sha256, cancellationToken)).Valid)
         {
             progress?.Report(new DownloadProgress(artifact.Size, artifact.Size) { BytesPerSecond = 0, EstimatedRemaining = TimeSpan.Zero });
             return destination;
@@ -157,15 +157,6 @@ public sealed class ContentAddressedImageMaterializer
         if (!File.Exists(path) || new FileInfo(path).Length != expectedSize) return null;
         var data = await File.ReadAllBytesAsync(path, cancellationToken);
         return HashMatches(SHA256.HashData(data), expectedSha256) ? data : null;
-    }
-
-    private static async Task<bool> FileMatchesAsync(string path, long expectedSize, string expectedSha256, CancellationToken cancellationToken)
-    {
-        var info = new FileInfo(path);
-        if (!info.Exists || info.Length != expectedSize) return false;
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, FileOptions.Asynchronous | FileOptions.SequentialScan);
-        var hash = await SHA256.HashDataAsync(stream, cancellationToken);
-        return HashMatches(hash, expectedSha256);
     }
 
     private static bool HashMatches(byte[] actual, string expectedSha256) =>

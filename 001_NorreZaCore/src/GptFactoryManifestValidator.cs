@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 
 namespace NorreZa.Core;
 
@@ -12,14 +11,6 @@ namespace NorreZa.Core;
 /// </summary>
 public static class GptFactoryManifestValidator
 {
-    /// <summary>
-    /// Semantic version: three numeric parts without leading zeros, with optional pre-release and
-    /// build suffixes, e.g. "1.4.0-rc.1+b7" matches but "01.4.0" does not.
-    /// </summary>
-    private static readonly Regex ReleaseVersionPattern = new(
-        @"^(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)(?:-[0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*)?(?:\+[0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*)?$",
-        RegexOptions.Compiled | RegexOptions.CultureInvariant);
-
     public static IReadOnlyList<string> Validate(GptFactoryManifest manifest, Version updaterVersion)
     {
         // Comparison uses the resolved runtime version, not the raw argument.
@@ -38,7 +29,7 @@ public static class GptFactoryManifestValidator
         {
             errors.Add("A GPT factory lemezkiosztása nem támogatott.");
         }
-        if (!ReleaseVersionPattern.IsMatch(manifest.Version))
+        if (!GalvirenSemanticVersion.IsValid(manifest.Version))
         {
             errors.Add("A GPT factory kiadás verziója érvénytelen.");
         }

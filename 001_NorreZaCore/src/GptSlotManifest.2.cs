@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace NorreZa.Core;
 
@@ -174,7 +173,7 @@ public static class GptSlotManifestValidator
         {
             errors.Add("A GPT A/B kiadás lemezkiosztása nem támogatott.");
         }
-        if (!ReleaseVersionPattern.IsMatch(manifest.Version))
+        if (!GalvirenSemanticVersion.IsValid(manifest.Version))
         {
             errors.Add("A GPT A/B kiadás verziója érvénytelen.");
         }
@@ -264,12 +263,4 @@ public static class GptSlotManifestValidator
         }
         return errors;
     }
-
-    /// <summary>
-    /// Semantic-version shape: three numbers without leading zeros, then optional -prerelease and
-    /// +build parts. "1.2.0-rc.1+b5" passes and "1.02.0" fails.
-    /// </summary>
-    private static readonly Regex ReleaseVersionPattern = new(
-        @"^(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)(?:-[0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*)?(?:\+[0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*)?$",
-        RegexOptions.Compiled | RegexOptions.CultureInvariant);
 }

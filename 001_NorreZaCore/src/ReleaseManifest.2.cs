@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace NorreZa.Core;
 
@@ -103,10 +102,6 @@ public static class ReleaseManifestParser
 
 public static class ReleaseManifestValidator
 {
-    private static readonly Regex ReleaseVersionPattern = new(
-        @"^(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)(?:-[0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*)?(?:\+[0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*)?$",
-        RegexOptions.Compiled | RegexOptions.CultureInvariant);
-
     /// <summary>
     /// Gathers every failed rule instead of stopping at the first; an empty list means the manifest
     /// passed these checks.
@@ -126,7 +121,7 @@ public static class ReleaseManifestValidator
         {
             errors.Add("A kiadás nem Galviren Lite.");
         }
-        if (!ReleaseVersionPattern.IsMatch(manifest.Version))
+        if (!GalvirenSemanticVersion.IsValid(manifest.Version))
         {
             errors.Add("A kiadás verziója érvénytelen.");
         }
