@@ -420,10 +420,10 @@ public static class GalvirenScreenshotArchiveReader
                 {
                     var logical = BinaryPrimitives.ReadUInt32LittleEndian(item[..4]);
                     var encodedCount = BinaryPrimitives.ReadUInt16LittleEndian(item.Slice(4, 2));
-                    // The top bit of the length marks an unwritten extent. The lower 15 bits give
-                    // the block count.
-                    var uninitialized = (encodedCount & 0x8000) != 0;
-                    var count = (uint)(encodedCount & 0x7fff);
+                    // A length above 32768 marks an unwritten extent of length - 32768 blocks;
+                    // exactly 32768 is a written extent of 32768 blocks.
+                    var uninitialized = encodedCount > 0x8000;
+                    var count = uninitialized ? (uint)(encodedCount - 0x8000) : encodedCount;
                     var startHigh = BinaryPrimitives.ReadUInt16LittleEndian(item.Slice(6, 2));
                     var startLow = BinaryPrimitives.ReadUInt32LittleEndian(item.Slice(8, 4));
                     var start = ((ulong)startHigh << 32) | startLow;

@@ -49,9 +49,16 @@ public sealed class GptFactoryDownloader
 		}
 		string partial = destination + ".partial";
 		long existing = (File.Exists(partial) ? new FileInfo(partial).Length : 0);
-		// A partial file longer than the manifest size can never verify, so it is discarded and
-		// the download restarts from zero.
-		if (existing > manifest.Size)
+		// A partial file that already holds the full size (a stop before the final move) asks for
+		// no range; it takes the final name once it verifies.
+		if (existing == manifest.Size && await VerifyAsync(partial, manifest, cancellationToken))
+		{
+			File.Move(partial, destination, overwrite: true);
+			return destination;
+		}
+		// A partial file of that size that failed, or a longer one, can never verify, so it is
+		// discarded and the download restarts from zero.
+		if (existing >= manifest.Size)
 		{
 			File.Delete(partial);
 			existing = 0L;
@@ -65,8 +72,9 @@ public sealed class GptFactoryDownloader
 		}
 		using HttpResponseMessage response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 		// A server that ignores the range replies 200 with the whole body; appending that would
-		// corrupt the file, so the partial is dropped and a fresh download begins.
-		if (existing > 0 && response.StatusCode != HttpStatusCode.PartialContent)
+		// corrupt the file, so the partial is dropped and a fresh download begins. An error status
+		// keeps the partial for the next attempt.
+		if (existing > 0 && response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.PartialContent)
 		{
 			response.Dispose();
 			File.Delete(partial);

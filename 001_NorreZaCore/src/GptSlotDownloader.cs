@@ -80,9 +80,16 @@ public sealed class GptSlotDownloader
 
         var partial = destination + ".partial";
         long existingLength = File.Exists(partial) ? new FileInfo(partial).Length : 0;
-        // A partial file longer than the manifest size cannot belong to this release, so it is
-        // discarded and the download starts from empty.
-        if (existingLength > manifest.Size)
+        // A partial file that already holds the full size (a stop before the rename) asks for no
+        // range; it takes the final name once it verifies.
+        if (existingLength == manifest.Size && await VerifyFileAsync(partial, manifest, cancellationToken))
+        {
+            File.Move(partial, destination, overwrite: true);
+            return destination;
+        }
+        // A partial file of that size that failed, or a longer one, cannot belong to this release,
+        // so it is discarded and the download starts from empty.
+        if (existingLength >= manifest.Size)
         {
             File.Delete(partial);
             existingLength = 0;
@@ -97,10 +104,10 @@ public sealed class GptSlotDownloader
             request.Headers.Range = new RangeHeaderValue(existingLength, manifest.Size - 1);
 
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-        // A resume request answered with anything other than 206 is treated as the whole file
+        // A resume request answered with a success other than 206 is treated as the whole file
         // restarting from byte zero, so the partial file is deleted and the download starts again
-        // rather than appending a full body onto existing bytes.
-        if (existingLength > 0 && response.StatusCode != HttpStatusCode.PartialContent)
+        // rather than appending a full body onto existing bytes. An error status keeps the partial.
+        if (existingLength > 0 && response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.PartialContent)
         {
             response.Dispose();
             File.Delete(partial);

@@ -145,7 +145,8 @@ public sealed class GrubEnvironmentBlock
                 continue;
             }
             if (bytes[index] == (byte)'\n') return index;
-            if (bytes[index] == (byte)'#')
+            // A '#' inside a value is data; only a line that no newline ends ran into padding.
+            if (bytes[index] == (byte)'#' && FindLineEnd(bytes, index) < 0)
             {
                 throw new InvalidDataException(
                     "A GRUB environment block változósora paddingba futott.");

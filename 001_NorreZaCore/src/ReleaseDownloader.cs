@@ -135,6 +135,8 @@ public sealed class ReleaseDownloader
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Range = new RangeHeaderValue(requestStart, segment.End);
         using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        // An error status is raised as it is, so the segment files stay for the next attempt.
+        response.EnsureSuccessStatusCode();
         if (response.StatusCode != HttpStatusCode.PartialContent)
             throw new RangeNotSupportedException();
         var range = response.Content.Headers.ContentRange;
@@ -188,8 +190,9 @@ public sealed class ReleaseDownloader
 
         using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         // A 200 reply to a range request carries the whole file; appending it would duplicate
-        // data, so the partial file is deleted and the download restarts.
-        if (existingLength > 0 && response.StatusCode != HttpStatusCode.PartialContent)
+        // data, so the partial file is deleted and the download restarts. An error status keeps
+        // the partial for the next attempt.
+        if (existingLength > 0 && response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.PartialContent)
         {
             response.Dispose();
             File.Delete(partial);

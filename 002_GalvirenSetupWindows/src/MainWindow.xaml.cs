@@ -372,7 +372,7 @@ public partial class MainWindow : Window
                 : Text("A program telepítve. " + string.Join(" ", warnings), "The program was installed. " + string.Join(" ", localizedWarnings));
             PageSubtitleText.Text = Text("A telepítés befejeződött.", "Installation completed.");
             _finished = true;
-            closeAfterSuccess = true;
+            closeAfterSuccess = warnings.Count == 0;
         }
         catch (OperationCanceledException)
         {
@@ -405,8 +405,8 @@ public partial class MainWindow : Window
         }
 
         // Closing comes after the finally block, so _busy is already false and OnClosing does not
-        // cancel the close. A successful install therefore shuts the window at once, while a
-        // failure or cancellation stays open with the Finish button.
+        // cancel the close. A successful install without warnings therefore shuts the window at
+        // once, while warnings, a failure or a cancellation stay open with the Finish button.
         if (closeAfterSuccess)
         {
             Close();

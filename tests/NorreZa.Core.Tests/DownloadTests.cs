@@ -54,6 +54,20 @@ public class ReleaseDownloadTests
     }
 
     [Fact]
+    public async Task ServerErrorOnResumeKeepsPartial()
+    {
+        var data = TestData.Random(4096, 5);
+        var cache = TestData.TempDirectory();
+        var partial = Path.Combine(cache, "galviren-lite-1.2.0.iso.partial");
+        File.WriteAllBytes(partial, data[..1000]);
+
+        await Assert.ThrowsAsync<HttpRequestException>(() =>
+            new ReleaseDownloader(new ServedFiles().Client()).DownloadAsync(Manifest(data), cache));
+
+        Assert.Equal(data[..1000], File.ReadAllBytes(partial));
+    }
+
+    [Fact]
     public async Task VerifiedFileInCacheIsReturnedWithoutRequest()
     {
         var data = TestData.Random(4096, 4);
@@ -143,6 +157,10 @@ public class GptSlotDownloadTests
 
         Assert.Equal(data, File.ReadAllBytes(path));
         Assert.Equal(5000, server.Requests.Single().Range!.From);
+
+        // A partial that already holds every byte (a stop before the rename) is verified and kept.
+        File.Move(path, path + ".partial");
+        Assert.Equal(data, File.ReadAllBytes(await new GptSlotDownloader(server.Client()).DownloadAsync(manifest, cache)));
     }
 }
 
@@ -184,5 +202,8 @@ public class GptFactoryDownloadTests
 
         var path = await new GptFactoryDownloader(server.Client()).DownloadAsync(Legacy(TestData.Sha256(image)), cache);
         Assert.Equal(image, File.ReadAllBytes(path));
+
+        File.Move(path, path + ".partial");
+        Assert.Equal(image, File.ReadAllBytes(await new GptFactoryDownloader(server.Client()).DownloadAsync(Legacy(TestData.Sha256(image)), cache)));
     }
 }

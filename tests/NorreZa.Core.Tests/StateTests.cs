@@ -9,7 +9,7 @@ public class GrubEnvironmentBlockTests
     {
         var block = GrubEnvironmentBlock.Create();
         block.Set("next_entry", "galviren-b");
-        block.Set("galviren_note", "first line\nsecond \\ line");
+        block.Set("galviren_note", "first line\nsecond \\ line #2");
         block.Set("boot_once", "1");
         block.Unset("boot_once");
 
@@ -20,7 +20,7 @@ public class GrubEnvironmentBlockTests
         Assert.StartsWith(GrubEnvironmentBlock.Signature, Encoding.ASCII.GetString(bytes));
         Assert.Equal((byte)'#', bytes[^1]);
         Assert.Equal("galviren-b", parsed.Get("next_entry"));
-        Assert.Equal("first line\nsecond \\ line", parsed.Get("galviren_note"));
+        Assert.Equal("first line\nsecond \\ line #2", parsed.Get("galviren_note"));
         Assert.Null(parsed.Get("boot_once"));
         Assert.Equal(bytes, parsed.Serialize());
     }
