@@ -73,7 +73,7 @@ public static class ContentAddressedImageIndexParser
     /// </summary>
     public static void Validate(ContentAddressedImageIndex index)
     {
-        if (index.Format != 1)
+        if (index.Format != ContentAddressedImageIndex.CurrentFormat)
             throw new InvalidDataException("Nem támogatott tartalomazonosított image index formátum.");
         // Chunk size must be a whole number of MiB from 1 to 64 MiB. For example 3 MiB passes and
         // 1.5 MiB fails.
@@ -86,7 +86,7 @@ public static class ContentAddressedImageIndexParser
 
         if (!string.Equals(
                 index.Compression,
-                "gzip",
+                ContentAddressedImageIndex.CurrentCompression,
                 StringComparison.Ordinal))
         {
             throw new InvalidDataException("Nem támogatott tartalomazonosított image tömörítés.");

@@ -305,7 +305,7 @@ public sealed class GalvirenDataPartitionService
         MbrPartitionEntry partition,
         CancellationToken cancellationToken)
     {
-        byte[] expected = Encoding.ASCII.GetBytes("GALVIREN-PROVISION-1");
+        byte[] expected = Encoding.ASCII.GetBytes(ProvisioningEnvelope.Magic);
         if (partition.LengthBytes < 512)
             return false;
         long previous = stream.Position;

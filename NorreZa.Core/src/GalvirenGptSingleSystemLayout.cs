@@ -118,8 +118,8 @@ public sealed record GalvirenGptSingleSystemLayout(
         // Names are compared exactly, so an alternate-slot partition is rejected here even when
         // GALVIREN_SYSTEM itself passed every check above.
         if (table.Partitions.Any(partition =>
-                string.Equals(partition.Name, "GALVIREN_SYSTEM_A", StringComparison.Ordinal) ||
-                string.Equals(partition.Name, "GALVIREN_SYSTEM_B", StringComparison.Ordinal))) {
+                string.Equals(partition.Name, GalvirenGptAbLayout.SystemAName, StringComparison.Ordinal) ||
+                string.Equals(partition.Name, GalvirenGptAbLayout.SystemBName, StringComparison.Ordinal))) {
             throw new InvalidDataException(
                 "A single-system GPT kiosztás nem tartalmazhat SYSTEM_A/SYSTEM_B partíciót.");
         }

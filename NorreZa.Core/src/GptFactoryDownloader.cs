@@ -155,9 +155,9 @@ public sealed class GptFactoryDownloader
 	{
 		using Stream input = await response.Content.ReadAsStreamAsync(cancellationToken);
 		// Create truncates for a fresh start; Append keeps the bytes already resumed.
-		using (FileStream output = new FileStream(partial, existing == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.None, 4194304, FileOptions.SequentialScan | FileOptions.Asynchronous))
+		using (FileStream output = new FileStream(partial, existing == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.None, BufferSize, FileOptions.SequentialScan | FileOptions.Asynchronous))
 		{
-			byte[] buffer = new byte[4194304];
+			byte[] buffer = new byte[BufferSize];
 			long transferred = existing;
 			DateTimeOffset started = DateTimeOffset.UtcNow;
 			while (transferred < total)
@@ -197,7 +197,7 @@ public sealed class GptFactoryDownloader
 			return false;
 		}
 		using SHA256 sha = SHA256.Create();
-		FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4194304, FileOptions.SequentialScan | FileOptions.Asynchronous);
+		FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
 		try
 		{
 			byte[] hash = await sha.ComputeHashAsync(stream, cancellationToken);

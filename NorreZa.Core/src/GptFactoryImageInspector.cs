@@ -68,7 +68,7 @@ public static class GptFactoryImageInspector
 			throw new InvalidDataException("A GPT factory image nem olvasható vagy nem pozicionálható.");
 		}
 		// The image must be whole 512-byte sectors; zero length is rejected too.
-		if (image.Length <= 0 || image.Length % 512 != 0L)
+		if (image.Length <= 0 || image.Length % GptPartitionEntry.SectorSize != 0L)
 		{
 			throw new InvalidDataException("A GPT factory image mérete nem szektorigazított.");
 		}
@@ -108,7 +108,7 @@ public static class GptFactoryImageInspector
 		long position = image.Position;
 		try
 		{
-			image.Position = partition.OffsetBytes + 1080;
+			image.Position = partition.OffsetBytes + Ext4MagicRelativeOffset;
 			// The bytes 83 and 239 form the little-endian ext4 superblock magic 0xEF53.
 			return image.ReadByte() == 83 && image.ReadByte() == 239;
 		}
@@ -120,7 +120,7 @@ public static class GptFactoryImageInspector
 
 	private static bool HasProvisioningMagic(Stream image, GptPartitionEntry partition)
 	{
-		byte[] expected = Encoding.ASCII.GetBytes("GALVIREN-PROVISION-1");
+		byte[] expected = Encoding.ASCII.GetBytes(ProvisioningEnvelope.Magic);
 		if (partition.LengthBytes < expected.Length)
 		{
 			return false;

@@ -70,7 +70,7 @@ public static class GptFactoryManifestParser
         var format = RequiredInt32(root, "format");
         // Format 3 describes a single image download, so the chunk index fields are passed as
         // null, 0 and null even if present in the JSON.
-        if (format == 3)
+        if (format == GptFactoryManifest.LegacyFormat)
         {
             return new GptFactoryManifest(
                 format,
@@ -92,7 +92,7 @@ public static class GptFactoryManifestParser
 
         // Format 4 describes a chunked image: download_url is ignored and passed as null, while
         // the three chunk index fields become required.
-        if (format == 4)
+        if (format == GptFactoryManifest.CurrentFormat)
         {
             return new GptFactoryManifest(
                 format,

@@ -17,7 +17,7 @@ public static class GptFactoryManifestValidator
         var resolvedVersion = DradaDexRuntimeVersion.Resolve(updaterVersion);
         var errors = new List<string>();
         // Repeated from the parser so that manifests built without it are checked too.
-        if (manifest.Format is not 3 and not 4)
+        if (manifest.Format is not GptFactoryManifest.LegacyFormat and not GptFactoryManifest.CurrentFormat)
         {
             errors.Add("Nem támogatott GPT factory manifestformátum.");
         }
@@ -25,7 +25,7 @@ public static class GptFactoryManifestValidator
         {
             errors.Add("A GPT factory kiadás nem Galviren Lite.");
         }
-        if (!string.Equals(manifest.Layout, "gpt-ab-v1", StringComparison.Ordinal))
+        if (!string.Equals(manifest.Layout, GptFactoryManifest.CurrentLayout, StringComparison.Ordinal))
         {
             errors.Add("A GPT factory lemezkiosztása nem támogatott.");
         }
@@ -63,9 +63,9 @@ public static class GptFactoryManifestValidator
         {
             errors.Add("A GPT factory IMG SHA-256 értéke érvénytelen.");
         }
-        if (manifest.Format == 3)
+        if (manifest.Format == GptFactoryManifest.LegacyFormat)
         {
-            if (!string.Equals(manifest.Artifact, "factory-disk-image", StringComparison.Ordinal))
+            if (!string.Equals(manifest.Artifact, GptFactoryManifest.LegacyArtifact, StringComparison.Ordinal))
             {
                 errors.Add("A GPT factory artifact típusa nem támogatott.");
             }
@@ -75,9 +75,9 @@ public static class GptFactoryManifestValidator
                 errors.Add("A GPT factory IMG csak HTTPS-kapcsolaton tölthető le.");
             }
         }
-        else if (manifest.Format == 4)
+        else if (manifest.Format == GptFactoryManifest.CurrentFormat)
         {
-            if (!string.Equals(manifest.Artifact, "factory-disk-image-chunks", StringComparison.Ordinal))
+            if (!string.Equals(manifest.Artifact, GptFactoryManifest.CurrentArtifact, StringComparison.Ordinal))
             {
                 errors.Add("A GPT factory chunkolt artifact típusa nem támogatott.");
             }

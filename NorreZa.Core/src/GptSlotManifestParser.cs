@@ -54,14 +54,14 @@ public static class GptSlotManifestParser
         var format = RequiredInt32(root, "format");
         // Format 2 describes a single image. The artifact name is fixed here, so an "artifact"
         // field is ignored, and the chunk index fields stay null and 0.
-        if (format == 2)
+        if (format == GptSlotManifest.LegacyFormat)
         {
             return new GptSlotManifest(
                 format,
                 RequiredString(root, "edition"),
                 RequiredString(root, "version"),
                 RequiredString(root, "layout"),
-                "gpt-ab-system-slot",
+                GptSlotManifest.LegacyArtifact,
                 RequiredString(root, "file_name"),
                 RequiredUri(root, "download_url"),
                 RequiredInt64(root, "size"),
@@ -76,7 +76,7 @@ public static class GptSlotManifestParser
         }
         // Format 3 describes chunked slots. The file name, download URL and image hash stay null,
         // the chunk index URL, size and hash take their place, and Size is set equal to slot_size.
-        if (format == 3)
+        if (format == GptSlotManifest.CurrentFormat)
         {
             var slotSize = RequiredInt64(root, "slot_size");
             return new GptSlotManifest(

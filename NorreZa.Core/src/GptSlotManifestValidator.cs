@@ -12,7 +12,7 @@ public static class GptSlotManifestValidator
     {
         var resolvedUpdater = DradaDexRuntimeVersion.Resolve(updaterVersion);
         var errors = new List<string>();
-        if (manifest.Format is not (2 or 3))
+        if (manifest.Format is not (GptSlotManifest.LegacyFormat or GptSlotManifest.CurrentFormat))
         {
             errors.Add("Nem támogatott GPT A/B manifestformátum.");
         }
@@ -20,7 +20,7 @@ public static class GptSlotManifestValidator
         {
             errors.Add("A GPT A/B kiadás nem Galviren Lite.");
         }
-        if (!string.Equals(manifest.Layout, "gpt-ab-v1", StringComparison.Ordinal))
+        if (!string.Equals(manifest.Layout, GptSlotManifest.CurrentLayout, StringComparison.Ordinal))
         {
             errors.Add("A GPT A/B kiadás lemezkiosztása nem támogatott.");
         }
@@ -45,7 +45,7 @@ public static class GptSlotManifestValidator
         {
             errors.Add("A GPT A/B cél-slot mérete érvénytelen.");
         }
-        if (manifest.Format == 2)
+        if (manifest.Format == GptSlotManifest.LegacyFormat)
         {
             // A format 2 image must fill the target slot exactly.
             if (manifest.Size != manifest.SlotSize)
@@ -73,9 +73,9 @@ public static class GptSlotManifestValidator
                 errors.Add("A GPT A/B slot SHA-256 értéke érvénytelen.");
             }
         }
-        else if (manifest.Format == 3)
+        else if (manifest.Format == GptSlotManifest.CurrentFormat)
         {
-            if (!string.Equals(manifest.Artifact, "gpt-ab-system-slots-chunks",
+            if (!string.Equals(manifest.Artifact, GptSlotManifest.CurrentArtifact,
                 StringComparison.Ordinal))
             {
                 errors.Add("A GPT A/B chunkolt artifact típusa nem támogatott.");

@@ -28,7 +28,7 @@ public sealed class MbrPartitionTable
         try
         {
             stream.Position = 0;
-            Span<byte> sector = stackalloc byte[512];
+            Span<byte> sector = stackalloc byte[MbrPartitionEntry.SectorSize];
             var read = 0;
             // Read may return fewer bytes than asked, so this loops until all 512 bytes are
             // filled.
@@ -55,7 +55,7 @@ public sealed class MbrPartitionTable
                 if (type == 0 || sectors == 0) continue;
                 var entry = new MbrPartitionEntry(index + 1, sector[offset], type, lba, sectors);
                 // An entry must start after sector 0 and end within the medium.
-                if (entry.OffsetBytes < 512 || entry.EndBytes > length)
+                if (entry.OffsetBytes < MbrPartitionEntry.SectorSize || entry.EndBytes > length)
                 {
                     throw new InvalidDataException(
                         $"Az MBR {entry.Index}. partíciója a lemez határain kívülre mutat.");

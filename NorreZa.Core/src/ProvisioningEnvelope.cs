@@ -28,9 +28,8 @@ public sealed record ProvisioningEnvelope(
         // The certificate spans several lines, so Base64 keeps it on one field line. Its '='
         // padding survives parsing because lines split at the first '='.
         var encodedLicense = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(LicenseCertificate));
-        const char lineFeed = (char)10;
         // The trailing empty element ends the text with a line feed. Parse skips blank lines.
-        var text = string.Join(lineFeed, [
+        var text = string.Join('\n', [
             Magic,
             "format=1",
             "state=ready",
