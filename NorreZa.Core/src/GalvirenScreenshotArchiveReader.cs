@@ -220,8 +220,8 @@ public static class GalvirenScreenshotArchiveReader
             // The descriptor table starts in the block after the superblock. With 1024-byte blocks
             // the superblock fills block 1, so the table is in block 2; with larger blocks the
             // superblock lies inside block 0, so the table is in block 1.
-            var superblockOffset = (long)_blockSize == SuperblockSize ? 2L : 1L;
-            _descriptorTableOffset = checked(superblockOffset * _blockSize);
+            var descriptorTableBlock = _blockSize == SuperblockSize ? 2L : 1L;
+            _descriptorTableOffset = checked(descriptorTableBlock * _blockSize);
         }
 
         public Ext4Inode ReadInode(uint inodeNumber)

@@ -24,7 +24,7 @@ public sealed class GptFactoryDownloader
 		this.httpClient = httpClient;
 	}
 
-	public async Task<string> DownloadAsync(GptFactoryManifest manifest, string cacheDirectory, IProgress<DownloadProgress>? progress = null, CancellationToken cancellationToken = default(CancellationToken))
+	public async Task<string> DownloadAsync(GptFactoryManifest manifest, string cacheDirectory, IProgress<DownloadProgress>? progress = null, CancellationToken cancellationToken = default)
 	{
 		if (manifest.IsChunked)
 		{
@@ -48,7 +48,7 @@ public sealed class GptFactoryDownloader
 			return destination;
 		}
 		string partial = destination + ".partial";
-		long existing = (File.Exists(partial) ? new FileInfo(partial).Length : 0);
+		long existing = File.Exists(partial) ? new FileInfo(partial).Length : 0;
 		// A partial file that already holds the full size (a stop before the final move) asks for
 		// no range; it takes the final name once it verifies.
 		if (existing == manifest.Size && await VerifyAsync(partial, manifest, cancellationToken))
@@ -83,19 +83,14 @@ public sealed class GptFactoryDownloader
 		response.EnsureSuccessStatusCode();
 		// When resuming, the body must hold only the missing tail, not the full image.
 		long expectedContentLength = manifest.Size - existing;
-		long? contentLength = response.Content.Headers.ContentLength;
-		if (contentLength.HasValue)
+		if (response.Content.Headers.ContentLength is long contentLength && contentLength != expectedContentLength)
 		{
-			long value = contentLength.GetValueOrDefault();
-			if (value != expectedContentLength)
-			{
-				throw new InvalidDataException($"A GPT factory IMG szerveroldali mérete eltér ({value} != {expectedContentLength}).");
-			}
+			throw new InvalidDataException($"A GPT factory IMG szerveroldali mérete eltér ({contentLength} != {expectedContentLength}).");
 		}
 		await AppendAsync(response, partial, existing, manifest.Size, progress, cancellationToken);
 		// A resumed file is hashed as a whole, so a stale or foreign prefix in the partial fails
 		// here and is deleted.
-		if (!(await VerifyAsync(partial, manifest, cancellationToken)))
+		if (!await VerifyAsync(partial, manifest, cancellationToken))
 		{
 			File.Delete(partial);
 			throw new InvalidDataException("A letöltött GPT factory IMG SHA-256 vagy méretellenőrzése sikertelen.");
@@ -116,7 +111,7 @@ public sealed class GptFactoryDownloader
 		string path = await materializer.MaterializeAsync(manifest.ChunkIndexUrl, manifest.ChunkIndexSize, manifest.ChunkIndexSha256, "factory", manifest.FileName, cacheDirectory, progress, cancellationToken);
 		// Chunks are rebuilt first; the whole-image hash in the manifest is then checked again as
 		// a final gate.
-		if (!(await VerifyAsync(path, manifest, cancellationToken)))
+		if (!await VerifyAsync(path, manifest, cancellationToken))
 		{
 			File.Delete(path);
 			throw new InvalidDataException("A rekonstruált GPT factory IMG nem egyezik a signed manifest teljes image hashével.");
@@ -132,17 +127,12 @@ public sealed class GptFactoryDownloader
 		}
 		using HttpResponseMessage response = await httpClient.GetAsync(manifest.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 		response.EnsureSuccessStatusCode();
-		long? contentLength = response.Content.Headers.ContentLength;
-		if (contentLength.HasValue)
+		if (response.Content.Headers.ContentLength is long contentLength && contentLength != manifest.Size)
 		{
-			long value = contentLength.GetValueOrDefault();
-			if (value != manifest.Size)
-			{
-				throw new InvalidDataException($"A GPT factory IMG szerveroldali mérete eltér ({value} != {manifest.Size}).");
-			}
+			throw new InvalidDataException($"A GPT factory IMG szerveroldali mérete eltér ({contentLength} != {manifest.Size}).");
 		}
 		await AppendAsync(response, partial, 0L, manifest.Size, progress, cancellationToken);
-		if (!(await VerifyAsync(partial, manifest, cancellationToken)))
+		if (!await VerifyAsync(partial, manifest, cancellationToken))
 		{
 			File.Delete(partial);
 			throw new InvalidDataException("A letöltött GPT factory IMG SHA-256 vagy méretellenőrzése sikertelen.");
@@ -172,16 +162,16 @@ public sealed class GptFactoryDownloader
 				{
 					throw new EndOfStreamException("A GPT factory IMG letöltése idő előtt megszakadt.");
 				}
-				await output.WriteAsync(new ReadOnlyMemory<byte>(buffer, 0, read), cancellationToken);
+				await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
 				transferred += read;
 				// Speed counts only bytes from this session, and the 1 ms floor avoids division by
 				// zero on the first chunk.
 				double seconds = Math.Max((DateTimeOffset.UtcNow - started).TotalSeconds, 0.001);
-				double speed = (double)Math.Max(0L, transferred - existing) / seconds;
+				double speed = Math.Max(0L, transferred - existing) / seconds;
 				progress?.Report(new DownloadProgress(transferred, total)
 				{
 					BytesPerSecond = speed,
-					EstimatedRemaining = ((speed > 0.0) ? new TimeSpan?(TimeSpan.FromSeconds((double)(total - transferred) / speed)) : ((TimeSpan?)null))
+					EstimatedRemaining = speed > 0.0 ? TimeSpan.FromSeconds((total - transferred) / speed) : null
 				});
 			}
 			await output.FlushAsync(cancellationToken);
@@ -197,18 +187,8 @@ public sealed class GptFactoryDownloader
 			return false;
 		}
 		using SHA256 sha = SHA256.Create();
-		FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
-		try
-		{
-			byte[] hash = await sha.ComputeHashAsync(stream, cancellationToken);
-			return CryptographicOperations.FixedTimeEquals(hash, Convert.FromHexString(manifest.Sha256));
-		}
-		finally
-		{
-			if (stream != null)
-			{
-				await stream.DisposeAsync();
-			}
-		}
+		await using FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
+		byte[] hash = await sha.ComputeHashAsync(stream, cancellationToken);
+		return CryptographicOperations.FixedTimeEquals(hash, Convert.FromHexString(manifest.Sha256));
 	}
 }

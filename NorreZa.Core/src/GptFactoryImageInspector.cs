@@ -42,7 +42,7 @@ public static class GptFactoryImageInspector
 	/// </summary>
 	public static bool IsSingleSystemFactory(Stream image)
 	{
-		long position = (image.CanSeek ? image.Position : 0);
+		long position = image.CanSeek ? image.Position : 0;
 		try
 		{
 			InspectSingleSystem(image);

@@ -48,7 +48,7 @@ public sealed record GptFactoryManifest(
     /// </summary>
     public byte[] CanonicalPayload() =>
         Format == GptFactoryManifest.LegacyFormat
-            ? Ascii([
+            ? Utf8Lines([
                 "format=" + Format.ToString(CultureInfo.InvariantCulture),
                 "edition=" + Edition,
                 "version=" + Version,
@@ -61,7 +61,7 @@ public sealed record GptFactoryManifest(
                 "minimum_updater_version=" + MinimumUpdaterVersion,
                 "signature_algorithm=" + SignatureAlgorithm,
                 string.Empty])
-            : Ascii([
+            : Utf8Lines([
                 "format=" + Format.ToString(CultureInfo.InvariantCulture),
                 "edition=" + Edition,
                 "version=" + Version,
@@ -82,5 +82,5 @@ public sealed record GptFactoryManifest(
     /// newline, e.g. ["a=1", ""] gives "a=1\n". Bytes are UTF-8, so changing the separator,
     /// encoding, field order or casing changes the signed bytes and breaks existing signatures.
     /// </summary>
-    private static byte[] Ascii(string[] lines) => Encoding.UTF8.GetBytes(string.Join('\n', lines));
+    private static byte[] Utf8Lines(string[] lines) => Encoding.UTF8.GetBytes(string.Join('\n', lines));
 }

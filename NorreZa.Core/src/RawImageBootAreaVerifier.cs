@@ -24,7 +24,7 @@ public static class RawImageBootAreaVerifier
             throw new InvalidDataException("Az ISO vagy a pendrive mérete érvénytelen a bootterület ellenőrzéséhez.");
 
         // Only the first 8 MiB are compared, or the whole image if it is shorter.
-        var length = Math.Min((long)DefaultVerificationBytes, imageLength);
+        var length = Math.Min(DefaultVerificationBytes, imageLength);
         var imagePosition = image.Position;
         var diskPosition = disk.Position;
         try
