@@ -4,10 +4,10 @@ using System.Text;
 namespace NorreZa.Core;
 
 /// <summary>
-/// Manifest signé d'une release GPT A/B.
+/// Signed manifest of a GPT A/B release.
 /// <para>
-/// Le format 4 référence un index de morceaux de l'image. Le format 3 référence
-/// l'image complète par son URL de téléchargement.
+/// Format 4 refers to a chunk index of the image. Format 3 refers to the whole
+/// image by its download URL.
 /// </para>
 /// </summary>
 public sealed record GptFactoryManifest(
@@ -40,11 +40,11 @@ public sealed record GptFactoryManifest(
     public const string LegacyArtifact = "factory-disk-image";
     public const string CurrentArtifact = "factory-disk-image-chunks";
 
-    /// <summary>Format 4 : l'image est décrite par un index de morceaux.</summary>
+    /// <summary>Format 4: the image is described by a chunk index.</summary>
     public bool IsChunked => Format == CurrentFormat;
 
     /// <summary>
-    /// Charge utile canonique à signer, une ligne par champ et une ligne vide finale.
+    /// Canonical payload to sign, one line per field and a final empty line.
     /// </summary>
     public byte[] CanonicalPayload() =>
         Format == GptFactoryManifest.LegacyFormat

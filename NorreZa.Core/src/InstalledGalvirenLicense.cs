@@ -1,7 +1,7 @@
 namespace NorreZa.Core;
 
 /// <summary>
-/// Installations-Lizenzinformationen.
+/// License details of one installation.
 /// </summary>
 public sealed record InstalledGalvirenLicense(
     string InstallationId,
